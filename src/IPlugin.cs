@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace Galtevik
+{
+    /// <summary>
+    /// Plugins expose the window the host application shows for them.
+    /// </summary>
+    public interface IPlugin
+    {
+        Window PluginWindow { get; }
+    }
+}

@@ -1,0 +1,163 @@
+namespace Galtevik.View
+{
+    using System.Windows;
+    using System.Windows.Controls;
+    using System.Windows.Input;
+    using System.Windows.Media;
+
+    /// <summary>
+    /// Interaction logic for ResultsTable.xaml
+    /// </summary>
+    public partial class ResultsTable : UserControl
+    {
+        public ResultsTable()
+        {
+            this.InitializeComponent();
+        }
+
+        /// <summary>
+        /// Clicking a cell that is not in edit mode toggles its row's selection. On deselect, focus
+        /// goes to the grid and the click is marked handled, so the grid's own click handling does
+        /// not select the row again.
+        /// </summary>
+        public void DoCheckRow(object sender, MouseButtonEventArgs e)
+        {
+            var source = sender as DataGridCell;
+
+            // Cells in edit mode are left alone, so the click reaches the editor.
+            if (source == null || source.IsEditing)
+            {
+                return;
+            }
+
+            var row = FindVisualParent<DataGridRow>(source);
+
+            if (row != null)
+            {
+                row.IsSelected = !row.IsSelected;
+
+                if (!row.IsSelected)
+                {
+                    var dataGrid = FindVisualParent<DataGrid>(row);
+
+                    if (dataGrid != null)
+                    {
+                        dataGrid.Focus();
+                    }
+
+                    e.Handled = true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// When a cell is selected, focus goes to the first TextBox found in its visual tree, if
+        /// there is one.
+        /// </summary>
+        private void CellSelected(object sender, RoutedEventArgs e)
+        {
+            var editBox = GetChildOfType<TextBox>(sender as DataGridCell);
+            if (editBox != null)
+            {
+               editBox.Focus();
+            }
+        }
+
+        /// <summary>
+        /// Up, Down and Tab move the selected row instead of the current cell. Up stops at row 0
+        /// and Down stops at the last row. Tab and Shift+Tab wrap: with 5 rows, Tab on row 4
+        /// selects row 0, and Shift+Tab on row 0 selects row 4.
+        /// </summary>
+        private void CellPreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            if (sender is DataGridCell)
+            {
+                if (e.Key == Key.Up || e.Key == Key.Down || e.Key == Key.Tab)
+                {
+                    var grid = FindVisualParent<DataGrid>(sender as DataGridCell);
+                    if (grid != null)
+                    {
+                        // With no selection (index -1), Down and Tab select row 0, and Shift+Tab
+                        // selects the last row.
+                        if (e.Key == Key.Up && grid.SelectedIndex > 0)
+                        {
+                            grid.SelectedIndex--;
+                        }
+                        else if (e.Key == Key.Down
+                                 && grid.Items.Count > grid.SelectedIndex + 1)
+                        {
+                            grid.SelectedIndex++;
+                        }
+                        else if (e.Key == Key.Tab)
+                        {
+                            if (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift))
+                            {
+                                    if (grid.SelectedIndex > 0)
+                                    {
+                                        grid.SelectedIndex--;
+                                    }
+                                    else
+                                    {
+                                        grid.SelectedIndex = grid.Items.Count - 1;
+                                    }
+                            }
+                            else if (grid.Items.Count > grid.SelectedIndex + 1)
+                            {
+                                grid.SelectedIndex++;
+                            }
+                            else
+                            {
+                                grid.SelectedIndex = 0;
+                            }
+                        }
+
+                        // Whenever the grid is found, these keys are consumed, so the grid's own
+                        // navigation does not run for them.
+                        e.Handled = true;
+                    }
+                }
+            }
+        }
+
+
+        /// <summary>
+        /// The element itself is tested first. The walk returns null at the top of the tree or at
+        /// the first parent that is not a UIElement.
+        /// </summary>
+        public static T FindVisualParent<T>(UIElement element) where T : UIElement
+        {
+         var parent = element;
+         while (parent != null)
+         {
+          var correctlyTyped = parent as T;
+          if (correctlyTyped != null)
+          {
+           return correctlyTyped;
+          }
+
+          parent = VisualTreeHelper.GetParent(parent) as UIElement;
+         }
+
+         return null;
+        }
+
+        /// <summary>
+        /// Depth-first search: each child and then its subtree are checked before the next sibling.
+        /// The root itself is never tested. Returns null for a null root or when nothing matches.
+        /// </summary>
+        public static T GetChildOfType<T>(DependencyObject depObj)
+            where T : DependencyObject
+        {
+            if (depObj == null) return null;
+
+            for (var i = 0; i < VisualTreeHelper.GetChildrenCount(depObj); i++)
+            {
+                var child = VisualTreeHelper.GetChild(depObj, i);
+
+                var result = (child as T) ?? GetChildOfType<T>(child);
+                if (result != null) return result;
+            }
+            return null;
+        }
+    }
+}

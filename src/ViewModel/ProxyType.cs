@@ -1,0 +1,12 @@
+using System;
+
+namespace Galtevik.ViewModel
+{
+    [Serializable]
+    public enum ProxyType
+    {
+        None,
+        SystemDefault,
+        Manual
+    }
+}
