@@ -9,6 +9,7 @@ using System.Windows.Input;
 using System.Xml;
 using Galtevik.Model;
 using Galtevik.Resources;
+using Settings = Galtevik.Model.Settings;
 using Galtevik.View;
 using MvvmFoundation.Wpf;
 using TaskDialogInterop;

@@ -9,6 +9,7 @@ using Galtevik.Model;
 using System.IO;
 using System.Windows.Forms;
 using Galtevik.Resources;
+using Settings = Galtevik.Model.Settings;
 using Galtevik.View;
 using System.Net;
 
