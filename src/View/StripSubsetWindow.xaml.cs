@@ -21,6 +21,7 @@ namespace Galtevik.View
         /// </summary>
         private void Ok_Click(object sender, RoutedEventArgs e)
         {
+            (this.DataContext as StripSubset).Confirmed = true;
             this.DialogResult = true;
         }
 
