@@ -28,12 +28,17 @@ namespace Galtevik.View
         }
 
         /// <summary>
-        /// Runs on every change, to true or to false; the new value is never read. When cells are
-        /// selected, keyboard focus then moves on from the grid to the next element inside it.
+        /// Runs on a change to true. When cells are selected, keyboard focus then moves on from
+        /// the grid to the next element inside it.
         /// </summary>
         private static void OnKeyboardFocusAttachedPropertyChanged(
             DependencyObject o, DependencyPropertyChangedEventArgs e)
         {
+            if (!(bool)e.NewValue)
+            {
+                return;
+            }
+
             var target = o as DataGrid;
             target.Focus();
             if (target.SelectedCells.Count > 0)

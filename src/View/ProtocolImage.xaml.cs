@@ -35,6 +35,14 @@ namespace Galtevik.View {
         strip);
     }
 
+    private void MouseMoveGStrip(object sender, MouseEventArgs e)
+    {
+      var strip = (sender as CheckBox).DataContext as GStrip;
+      App.Messenger.NotifyColleagues(
+        "Mouse over strip",
+        strip);
+    }
+
     private void ImageUpdated(object sender, DataTransferEventArgs e)
     {
       // Forces measure and arrange now, so the fill command below works on the new image size.

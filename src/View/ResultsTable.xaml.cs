@@ -1,9 +1,13 @@
 namespace Galtevik.View
 {
+    using System.Collections.Specialized;
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Input;
     using System.Windows.Media;
+
+    using Galtevik.Model;
+    using Galtevik.ViewModel;
 
     /// <summary>
     /// Interaction logic for ResultsTable.xaml
@@ -13,6 +17,55 @@ namespace Galtevik.View
         public ResultsTable()
         {
             this.InitializeComponent();
+        }
+
+        /// <summary>
+        /// DataGrid.Columns cannot be bound, so the view model's TableColumns are copied into the
+        /// grid, now and whenever they change.
+        /// </summary>
+        private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            var oldResults = e.OldValue as ResultsVM;
+            if (oldResults != null)
+            {
+                oldResults.TableColumns.CollectionChanged -= TableColumnsChanged;
+            }
+
+            var results = e.NewValue as ResultsVM;
+            if (results != null)
+            {
+                results.TableColumns.CollectionChanged += TableColumnsChanged;
+            }
+
+            TableColumnsChanged(null, null);
+        }
+
+        private void TableColumnsChanged(object sender, NotifyCollectionChangedEventArgs e)
+        {
+            this.grid.Columns.Clear();
+
+            var results = DataContext as ResultsVM;
+            if (results != null)
+            {
+                foreach (var column in results.TableColumns)
+                {
+                    this.grid.Columns.Add(column);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Stores the start line position chosen on the slider in the selected strip, which is
+        /// then recomputed from it.
+        /// </summary>
+        private void ApplyStartLineClick(object sender, RoutedEventArgs e)
+        {
+            var strip = (sender as FrameworkElement).DataContext as GStrip;
+            if (strip != null)
+            {
+                this.startLineSlider.GetBindingExpression(Slider.ValueProperty).UpdateSource();
+                App.Messenger.NotifyColleagues("GStrip start line modified", strip);
+            }
         }
 
         /// <summary>

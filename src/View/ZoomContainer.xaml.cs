@@ -8,18 +8,6 @@ using ZoomAndPan;
 namespace Galtevik.View
 {
 	/// <summary>
-	/// Gesture currently in progress; None means no mouse capture is held and mouse events pass on
-	/// unhandled.
-	/// </summary>
-	enum MouseHandlingMode
-	{
-		None,
-		Panning,
-		Zooming,
-		DragZooming,
-	}
-
-	/// <summary>
 	/// OnApplyTemplate looks these parts up by name, so renaming them in the control template
 	/// disables zooming, panning or the drag rectangle.
 	/// </summary>
