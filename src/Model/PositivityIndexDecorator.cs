@@ -36,7 +36,7 @@ namespace Galtevik.Model
     {
       get
       {
-        if (type == ViewModel.DisplayValueType.Absorbance)
+        if (type == ViewModel.DisplayValueType.Intensity)
         {
           return Borderline * 100.0d;
         }
@@ -50,7 +50,7 @@ namespace Galtevik.Model
     {
       get
       {
-        if (type == ViewModel.DisplayValueType.Absorbance)
+        if (type == ViewModel.DisplayValueType.Intensity)
         {
           return Positive * 100.0d;
         }
@@ -63,7 +63,7 @@ namespace Galtevik.Model
 
     public static double RenderValue(double value_)
     {
-      if (type == ViewModel.DisplayValueType.Absorbance)
+      if (type == ViewModel.DisplayValueType.Intensity)
       {
         return value_;
       }

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Galtevik_AppLib;
-using Analytic.Model;
 using System.Windows;
 using MvvmFoundation.Wpf;
 

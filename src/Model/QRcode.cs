@@ -78,7 +78,7 @@ namespace Galtevik.Model
                     new CroppedBitmap(image.Source as BitmapSource, new Int32Rect(0, 0, 500, 700)));
 
                 ZXing.BinaryBitmap binaryBitmap = new ZXing.BinaryBitmap(new ZXing.Common.HybridBinarizer(
-                                                    new ZXing.RGBLuminanceSource((int[])src_image.data,
+                                                    new ZXing.RGBLuminanceSource(src_image.data,
                                                                                  src_image.width,
                                                                                  src_image.height)));
 

@@ -4,11 +4,12 @@ using System.IO;
 using System.Globalization;
 using System.Collections.Generic;
 using System.Windows.Media.Imaging;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
-using MigraDoc.DocumentObjectModel.Shapes.Charts;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
+using MigraDocCore.DocumentObjectModel.Shapes.Charts;
+using MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes;
 using tl.exported;
 
 
@@ -184,7 +185,7 @@ namespace Galtevik.Model
                 table.RightPadding = Unit.FromMillimeter(1);
                 table.Rows.LeftIndent = Unit.FromMillimeter(1);
                 table.Borders.Color = Colors.DarkBlue;
-				table.Borders.Style = MigraDoc.DocumentObjectModel.BorderStyle.Single;
+				table.Borders.Style = MigraDocCore.DocumentObjectModel.BorderStyle.Single;
 				table.BottomPadding = Unit.FromMillimeter(1);
 				table.TopPadding = Unit.FromMillimeter(1);
 				
@@ -277,13 +278,13 @@ namespace Galtevik.Model
 
 			Paragraph p = row.Cells[merge_+1].AddParagraph(); // heading starts after the laboratory info cell in the same row
 			p.Style = "Heading1";
-			row.Cells[merge_+1].VerticalAlignment = MigraDoc.DocumentObjectModel.Tables.VerticalAlignment.Center;
+			row.Cells[merge_+1].VerticalAlignment = MigraDocCore.DocumentObjectModel.Tables.VerticalAlignment.Center;
 			p.Format.Alignment = ParagraphAlignment.Center;
 			p.AddFormattedText(heading_);
 			if (!string.IsNullOrEmpty(heading2_)) {
 				p = row.Cells[merge_+1].AddParagraph();
 				p.Style = "Heading2";
-				row.Cells[merge_+1].VerticalAlignment = MigraDoc.DocumentObjectModel.Tables.VerticalAlignment.Center;
+				row.Cells[merge_+1].VerticalAlignment = MigraDocCore.DocumentObjectModel.Tables.VerticalAlignment.Center;
 				p.Format.Alignment = ParagraphAlignment.Center;
 				p.Format.Font.Italic = true;
 				p.AddFormattedText(heading2_);
@@ -291,7 +292,7 @@ namespace Galtevik.Model
 			if (patient_name_) {
 				p = row.Cells[merge_ + 1].AddParagraph();
 				p.Style = "Heading2"; 
-				row.Cells[merge_+1].VerticalAlignment = MigraDoc.DocumentObjectModel.Tables.VerticalAlignment.Bottom;
+				row.Cells[merge_+1].VerticalAlignment = MigraDocCore.DocumentObjectModel.Tables.VerticalAlignment.Bottom;
 				p.Format.Alignment = ParagraphAlignment.Left;
 				p.Format.Font.Italic = true;
 				p.AddFormattedText(Galtevik.Resources.Resources.PatientNameField + ":");
@@ -417,10 +418,10 @@ namespace Galtevik.Model
 			string path = StripNumberToPath(img.StripNumber);
 			StripDetailImageRender r = new StripDetailImageRender(img);
             r.SavePng(StripNumberToPolyPath(img.StripNumber));
-			MigraDoc.DocumentObjectModel.Shapes.Image image = p.AddImage(StripNumberToPolyPath(img.StripNumber));
+			MigraDocCore.DocumentObjectModel.Shapes.Image image = p.AddImage(ImageSource.FromFile(StripNumberToPolyPath(img.StripNumber)));
 			image.LockAspectRatio = true;
 			image.Width = Unit.FromMillimeter(IndividualStripWidth);
-			image = row.Cells[0].AddParagraph().AddImage(path);
+			image = row.Cells[0].AddParagraph().AddImage(ImageSource.FromFile(path));
 			image.LockAspectRatio = true;
 			image.Width = Unit.FromMillimeter(IndividualStripWidth);
 			
@@ -435,7 +436,7 @@ namespace Galtevik.Model
                 int j = i - from_;
                 GStrip img = _results[_selected_strips[i]];
                 string path = StripNumberToPath(img.StripNumber);
-                MigraDoc.DocumentObjectModel.Shapes.Image image = row.Cells[j+1].AddParagraph().AddImage(path);
+                MigraDocCore.DocumentObjectModel.Shapes.Image image = row.Cells[j+1].AddParagraph().AddImage(ImageSource.FromFile(path));
                 image.LockAspectRatio = true;
                 image.Height = Unit.FromMillimeter(OverallStripHeight);
             }
@@ -495,9 +496,9 @@ namespace Galtevik.Model
 					row.Cells[1].AddParagraph(line.LocalizedName);
 					row.Cells[2].AddParagraph(lp.ToString("F2"));
 					if (assigned_conj) {
-						row.Cells[1].Shading.Color = MigraDoc.DocumentObjectModel.Colors.White;
+						row.Cells[1].Shading.Color = MigraDocCore.DocumentObjectModel.Colors.White;
 					} else {
-						row.Cells[1].Shading.Color = MigraDoc.DocumentObjectModel.Colors.LightGray;
+						row.Cells[1].Shading.Color = MigraDocCore.DocumentObjectModel.Colors.LightGray;
 					}
 					if (assigned_conj) {
 						if (strip_.ConjugateControlResult != null) {
@@ -579,7 +580,7 @@ namespace Galtevik.Model
                     paren_counter++;
 				}
 				row = table_.AddRow();
-				row.Shading.Color = MigraDoc.DocumentObjectModel.Colors.LightCyan;
+				row.Shading.Color = MigraDocCore.DocumentObjectModel.Colors.LightCyan;
 				row.Cells[0].Borders.Left.Width = Unit.FromMillimeter(OuterBorderWidht);
 				row.Cells[0].Borders.Right.Width = Unit.FromMillimeter(OuterBorderWidht);
 				row.Cells[AntibodiesColIndex].Borders.Right.Width = Unit.FromMillimeter(OuterBorderWidht);
@@ -591,7 +592,7 @@ namespace Galtevik.Model
 				row.Cells[1].MergeRight = ColCountIndividual - 1;
 				uint test_result = strip_info.UNASSIGNABLE;
 				if (i < strip_.Tests.Count) {
-					test_result = (uint)strip_.Tests[i];
+					test_result = strip_.Tests[i].Value;
 				}
 				if ((test_result & strip_info.POSITIVE)!=0) {
 					row.Cells[1].AddParagraph(Galtevik.Resources.Resources.AsignmentTextPositive).Format.Font.Bold = true;
@@ -690,9 +691,9 @@ namespace Galtevik.Model
 				paragraph = row.Cells[0].AddParagraph(line_name ?? _name.Lines[i]);
 			    paragraph.Format.Font.Bold = true;
                 if (assigned_conj) {
-                    row.Cells[0].Shading.Color = MigraDoc.DocumentObjectModel.Colors.White;
+                    row.Cells[0].Shading.Color = MigraDocCore.DocumentObjectModel.Colors.White;
                 } else {
-                    row.Cells[0].Shading.Color = MigraDoc.DocumentObjectModel.Colors.LightGray;
+                    row.Cells[0].Shading.Color = MigraDocCore.DocumentObjectModel.Colors.LightGray;
                 }
                 row.Cells[0].Borders.Left.Width = Unit.FromMillimeter(OuterBorderWidht);
 				row.Cells[0].Borders.Right.Width = Unit.FromMillimeter(OuterBorderWidht);
@@ -769,7 +770,7 @@ namespace Galtevik.Model
                     paren_counter++;
 				}
 				row = table_.AddRow();
-				row.Shading.Color = MigraDoc.DocumentObjectModel.Colors.LightCyan;
+				row.Shading.Color = MigraDocCore.DocumentObjectModel.Colors.LightCyan;
 				paragraph = row.Cells[0].AddParagraph(str);
 				paragraph.Format.Font.Bold = true;
 				row.Cells[0].Borders.Left.Width = Unit.FromMillimeter(OuterBorderWidht);
@@ -783,7 +784,7 @@ namespace Galtevik.Model
 					string res = "";
 					uint res_a = strip_info.UNASSIGNABLE;
 					if (i < img.Tests.Count) {
-						res_a = (uint)img.Tests[i];
+						res_a = img.Tests[i].Value;
 					}
 					if (res_a == strip_info.POSITIVE) {
 						res = Galtevik.Resources.Resources.AsignmentTextPositive;
@@ -845,7 +846,7 @@ namespace Galtevik.Model
                     }
                     if (!_hdr_printed && _hdr_compare) {
                         row = table_.AddRow();
-                        row.Cells[0].Shading.Color = MigraDoc.DocumentObjectModel.Colors.LightGray;
+                        row.Cells[0].Shading.Color = MigraDocCore.DocumentObjectModel.Colors.LightGray;
                         paragraph = row.Cells[0].AddParagraph(header);
                         paragraph.Format.Font.Bold = true;
                         row.Cells[0].Borders.Left.Width = Unit.FromMillimeter(OuterBorderWidht);
@@ -1172,7 +1173,7 @@ namespace Galtevik.Model
 				table.RightPadding = Unit.FromMillimeter(1);
 				table.Rows.LeftIndent = Unit.FromMillimeter(1);
 				table.Borders.Color = Colors.DarkBlue;
-				table.Borders.Style = MigraDoc.DocumentObjectModel.BorderStyle.Single;
+				table.Borders.Style = MigraDocCore.DocumentObjectModel.BorderStyle.Single;
 				table.BottomPadding = Unit.FromMillimeter(1);
 				table.TopPadding = Unit.FromMillimeter(1);
 

@@ -1,13 +1,8 @@
 using Utility;
-using Galtevik_AppLib;
-using Analytic;
 using Galtevik.View;
-using Analytic.Model.ProtocolRearch;
 using Galtevik;
 using TaskDialogInterop;
 using Galtevik.ViewModel;
-using Galtevik.Update;
-using Analytic.AnalyticImplementation;
 using System.Globalization;
 using Utility.ModifyRegistry;
 using System.Windows;

@@ -12,7 +12,6 @@ using MvvmFoundation.Wpf;
 
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
-using System.ComponentModel.Composition.Primitives;
 
 using System.Xml;
 using Void = System.Object;
@@ -987,7 +986,7 @@ namespace Galtevik.ViewModel
 			get
 			{
 				// Reports and exports require non-empty results and an idle god.
-				return _saveReportCommand ?? (_saveReportCommand = new RelayCommand( () => { SaveReport(); }, () => { return ResultsVM.ResultsState != ResultsVM.EResultsState.Empty && GodNotBusy && ResultsVM.Results.Count > 0; } ));
+				return _saveReportCommand ?? (_saveReportCommand = new RelayCommand( () => { SaveReport(); }, () => { return ResultsVM.ResultsState != ResultsVM.EResultsState.None && GodNotBusy && ResultsVM.Results.Count > 0; } ));
 			}
 		}
 
@@ -996,7 +995,7 @@ namespace Galtevik.ViewModel
 		{
 			get
 			{
-				return _saveIndividualReportCommand ?? (_saveIndividualReportCommand = new RelayCommand( () => { SaveReport(true); }, () => { return ResultsVM.ResultsState != ResultsVM.EResultsState.Empty && GodNotBusy && ResultsVM.Results.Count > 0; } ));
+				return _saveIndividualReportCommand ?? (_saveIndividualReportCommand = new RelayCommand( () => { SaveReport(true); }, () => { return ResultsVM.ResultsState != ResultsVM.EResultsState.None && GodNotBusy && ResultsVM.Results.Count > 0; } ));
 			}
 		}
 
@@ -1005,7 +1004,7 @@ namespace Galtevik.ViewModel
 		{
 			get
 			{
-				return _printReportCommand ?? (_printReportCommand = new RelayCommand( () => { PrintReport(); }, () => { return ResultsVM.ResultsState != ResultsVM.EResultsState.Empty && GodNotBusy && ResultsVM.Results.Count > 0; } ));
+				return _printReportCommand ?? (_printReportCommand = new RelayCommand( () => { PrintReport(); }, () => { return ResultsVM.ResultsState != ResultsVM.EResultsState.None && GodNotBusy && ResultsVM.Results.Count > 0; } ));
 			}
 		}
 
@@ -1014,7 +1013,7 @@ namespace Galtevik.ViewModel
 		{
 			get
 			{
-				return _printIndividualReportCommand ?? (_printIndividualReportCommand = new RelayCommand( () => { PrintReport(true); }, () => { return ResultsVM.ResultsState != ResultsVM.EResultsState.Empty && GodNotBusy && ResultsVM.Results.Count > 0; } ));
+				return _printIndividualReportCommand ?? (_printIndividualReportCommand = new RelayCommand( () => { PrintReport(true); }, () => { return ResultsVM.ResultsState != ResultsVM.EResultsState.None && GodNotBusy && ResultsVM.Results.Count > 0; } ));
 			}
 		}
 
@@ -1104,7 +1103,7 @@ namespace Galtevik.ViewModel
 			get
 			{
 				// LIS export is also gated on Settings.EnableExport.
-				return _exportToLISCommand ?? (_exportToLISCommand = new RelayCommand(() => { ExportToLIS(); }, () => { return ResultsVM.ResultsState != ResultsVM.EResultsState.Empty && GodNotBusy && ResultsVM.Results.Count > 0 && Settings.EnableExport; }));
+				return _exportToLISCommand ?? (_exportToLISCommand = new RelayCommand(() => { ExportToLIS(); }, () => { return ResultsVM.ResultsState != ResultsVM.EResultsState.None && GodNotBusy && ResultsVM.Results.Count > 0 && Settings.EnableExport; }));
 			}
 		}
 
@@ -1113,7 +1112,7 @@ namespace Galtevik.ViewModel
 		{
 			get
 			{
-				return _exportToCSVCommand ?? (_exportToCSVCommand = new RelayCommand(() => { ExportToCSV(); }, () => { return ResultsVM.ResultsState != ResultsVM.EResultsState.Empty && GodNotBusy && ResultsVM.Results.Count > 0; }));
+				return _exportToCSVCommand ?? (_exportToCSVCommand = new RelayCommand(() => { ExportToCSV(); }, () => { return ResultsVM.ResultsState != ResultsVM.EResultsState.None && GodNotBusy && ResultsVM.Results.Count > 0; }));
 			}
 		}
 
@@ -1122,7 +1121,7 @@ namespace Galtevik.ViewModel
 		{
 			get
 			{
-				return _exportToXLSXCommand ?? (_exportToXLSXCommand = new RelayCommand(() => { ExportToXls(); }, () => { return ResultsVM.ResultsState != ResultsVM.EResultsState.Empty && GodNotBusy && ResultsVM.Results.Count > 0; }));
+				return _exportToXLSXCommand ?? (_exportToXLSXCommand = new RelayCommand(() => { ExportToXls(); }, () => { return ResultsVM.ResultsState != ResultsVM.EResultsState.None && GodNotBusy && ResultsVM.Results.Count > 0; }));
 			}
 		}
 
@@ -1438,7 +1437,7 @@ namespace Galtevik.ViewModel
 		/// images, not freshly scanned ones. Thresholds come from the last god run. The last Report
 		/// argument is true when the image has no calibration parameters.
 		/// </summary>
-		MigraDoc.Rendering.PdfDocumentRenderer CreatePdfReport(bool individual_, List<GStrip> selection, string tempPath)
+		MigraDocCore.Rendering.PdfDocumentRenderer CreatePdfReport(bool individual_, List<GStrip> selection, string tempPath)
 		{
 			var report = new Report(ProtocolInfoVM.SelectedType, ProtocolInfoVM.SelectedName, new List<string>(ProtocolInfoVM.ProtocolTests), ProtocolInfoVM.SelectedBatch, selection, Author, !_imageVM.HasCalibrationParams);
 			report.TempPath = tempPath;
@@ -1458,7 +1457,7 @@ namespace Galtevik.ViewModel
 			}
 
 			// true requests Unicode text in the PDF.
-			var pdfDocumentRenderer = new MigraDoc.Rendering.PdfDocumentRenderer(true, PdfSharp.Pdf.PdfFontEmbedding.Default)
+			var pdfDocumentRenderer = new MigraDocCore.Rendering.PdfDocumentRenderer(true)
 			{
 				Document = report.Document
 			};

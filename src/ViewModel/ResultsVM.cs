@@ -15,7 +15,6 @@ using System.Windows.Controls;
 using Galtevik.Resources;
 using System.Windows;
 using System.Windows.Media.Imaging;
-using Galtevik.Util;
 using System.Globalization;
 
 namespace Galtevik.ViewModel
