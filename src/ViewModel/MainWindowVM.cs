@@ -1129,7 +1129,7 @@ namespace Galtevik.ViewModel
 		{
 			get
 			{
-				return Visibility.Collapsed;
+				return Settings.ShowExportCSVInMenu ? Visibility.Visible : Visibility.Collapsed;
 			}
 		}
 
