@@ -122,7 +122,7 @@ namespace Galtevik.Model
             long? calibrated2 = settings.Read("calibrated") as long?;
             if (calibrated2 != null)
             {
-                if (res.Calibrated == null || res.Calibrated.Value.Ticks < calibrated2)
+                if (res.Calibrated == null || res.Calibrated.Value < DateTime.FromBinary(calibrated2.Value))
                 {
                     double e0, e1, e2, e3, e4;
                     if (double.TryParse(settings.Read("dark") as string, NumberStyles.Float, CultureInfo.InvariantCulture, out e0) &&

@@ -654,7 +654,7 @@ namespace Galtevik.ViewModel
             
             String retString = "";
 
-            if (imgState.HasValue && filename != null)
+            if (imgState.HasValue && (filename != null || imgState.Value == ImageVM.EImageState.Scanned))
             {
                 switch (imgState.Value)
                 {
