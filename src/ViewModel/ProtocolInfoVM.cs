@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Collections.Specialized;
 using System.Linq;
 
 using MvvmFoundation.Wpf;
@@ -18,13 +16,11 @@ namespace Galtevik.ViewModel
 		private string _selectedType;
 		private ProtocolName _selectedName;
 		private string _selectedBatch;
-		private ObservableCollection<string> _selectedTests = new ObservableCollection<string>();
 
 		public ProtocolInfoVM(tl.god_wrapper g)
 		{
 			_god = g;
 			ProtocolNames = new List<ProtocolName>();
-			_selectedTests.CollectionChanged += onSelectedTestsChanged;
 			RefreshBlots();
 			SetName(null);
 		}
@@ -44,10 +40,10 @@ namespace Galtevik.ViewModel
 		public bool HasBatches { get { return ProtocolBatches.Count() > 1; } }
 
 		/// <summary>
-		/// The tests the user enabled. Adding or removing one raises SelectedTests; a new blot
-		/// refills it with all its tests without raising it, because its results are reset.
+		/// The tests the user enabled: a new blot enables all its tests. It is refilled without
+		/// raising SelectedTests, because the results of a new blot are reset anyway.
 		/// </summary>
-		public ObservableCollection<string> SelectedTests { get { return _selectedTests; } }
+		public List<string> SelectedTests { get; private set; }
 
 		/// <summary>
 		/// A new type refills ProtocolNames before any notification and clears the blot.
@@ -143,16 +139,11 @@ namespace Galtevik.ViewModel
 				if (value != null) { tests = _god.get_protocol_tests(_selectedType, value.Name); }
 			} catch (tl.exported.error e) { GodErrorHandler.HandleError(e.code); }
 			ProtocolTests = tests;
-			_selectedTests.CollectionChanged -= onSelectedTestsChanged;
-			_selectedTests.Clear();
-			foreach (string test in tests) { _selectedTests.Add(test); }
-			_selectedTests.CollectionChanged += onSelectedTestsChanged;
+			SelectedTests = new List<string>(tests);
 			RefreshBatches();
 			RaisePropertyChanged("ProtocolTests");
 			RaisePropertyChanged("SelectedBatch");
 			RaisePropertyChanged("SelectedName");
 		}
-
-		private void onSelectedTestsChanged(object sender, NotifyCollectionChangedEventArgs e) { RaisePropertyChanged("SelectedTests"); }
 	}
 }
