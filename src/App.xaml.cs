@@ -1,9 +1,8 @@
-using System.Globalization;
 using System.Security.Principal;
-using System.Threading;
 using System.Windows;
 using Galtevik.Model;
 using MvvmFoundation.Wpf;
+using WPFLocalizeExtension.Engine;
 
 namespace Galtevik
 {
@@ -30,9 +29,8 @@ namespace Galtevik
             // The report adds its images from files, which MigraDocCore reads through this source.
             MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes.ImageSource.ImageSourceImpl = new PdfSharpCore.Utils.ImageSharpImageSource<SixLabors.ImageSharp.PixelFormats.Rgba32>();
 
-            CultureInfo language = Settings.Language;
-            Thread.CurrentThread.CurrentUICulture = language;
-            CultureInfo.DefaultThreadCurrentUICulture = language;
+            // The stored language, switched as the settings window switches it.
+            LocalizeDictionary.Instance.Culture = Settings.Language;
 
             PositivityIndexDecorator.Change(Settings.DisplayValueType);
 

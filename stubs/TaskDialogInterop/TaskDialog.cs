@@ -4,7 +4,7 @@ using System.Windows;
 
 namespace TaskDialogInterop
 {
-	public enum TaskDialogCommonButtons { None, Ok, OK = Ok, OKCancel, Close, YesNo, YesNoCancel }
+	public enum TaskDialogCommonButtons { Ok, OK = Ok, OKCancel, Close, YesNo, YesNoCancel }
 
 	public enum TaskDialogSimpleResult { None, OK, Cancel, Yes, No, Close }
 

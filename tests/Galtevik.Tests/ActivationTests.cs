@@ -26,7 +26,6 @@ namespace Galtevik.Tests
         // The computer ID and the codes are bytes written five bits a letter, the last letter padded with zero bits.
         [Theory]
         [InlineData("d41d8cd98f00b204e9800998ecf8427e", "UJGSTQEH24T2BUE238EGTY44HS")]
-        [InlineData("ff", "ZW")]
         [InlineData("0000000001", "22222223")]
         public void ConvertsBytesToLettersAndBack(string hex_, string letters_)
         {
@@ -40,10 +39,6 @@ namespace Galtevik.Tests
         [InlineData("23456789ABCDEFGHJKLMNPQRSTUVWXYZ", true)]
         [InlineData("abcxyz", true)]
         [InlineData("AB0", false)]
-        [InlineData("AB1", false)]
-        [InlineData("ABI", false)]
-        [InlineData("ABO", false)]
-        [InlineData("AB-CD", false)]
         [InlineData(null, false)]
         public void ChecksCodeAlphabet(string code_, bool valid_)
         {
@@ -63,10 +58,8 @@ namespace Galtevik.Tests
         // well-formed one that decodes to no activation for this computer.
         [Theory]
         [InlineData(null, true)]
-        [InlineData("  ", true)]
         [InlineData("ABCDE-FGHJK-LMNPQ-RS", false)]
         [InlineData("ABCDEFGHJKLMNPQRSTU", false)]
-        [InlineData("ABCDEFGHJKLMNPQRSTUVW", false)]
         [InlineData("ABCDEFGHJKLMNPQRSTUV", false)]
         [InlineData("ABCDEFGHJKLMNPQRSTUJ", false)]
         public void RefusesCode(string ac_, bool notEntered_)

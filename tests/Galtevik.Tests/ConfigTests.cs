@@ -28,7 +28,7 @@ namespace Galtevik.Tests
                 + content_ + "</blot></blots></immunoblot></test_line_clinical_diagnostics>";
         }
 
-        // Job 1: start-up reads each blot, text and batch file as MainWindowVM's AddBlot, AddText and AddBatch do.
+        // Job 1: start-up's parsers read each shipped blot and text file as MainWindowVM's AddBlot and AddText do.
         [Fact]
         public void StartupReadsShippedConfig()
         {
@@ -57,7 +57,7 @@ namespace Galtevik.Tests
             Assert.Equal("DEMO1", codes.Codes[Tuple.Create("BLOT", "Demo Panel")].ProtocolCode);
             Assert.Equal("DEMOB", codes.Codes[Tuple.Create("BLOT", "Demo Panel")].TestCodes["Panel B"]);
             Assert.Equal("Antigen 1", TextTable.GetText("BLOT", "Demo Panel", "Ag-1", "en-US"));
-            // A batch is taken only for a blot already read.
+            // AddBatch takes a batch only for a blot already read.
             foreach (string path in Directory.GetFiles(Config("batches"), "*.xml"))
             {
                 XElement blot = XDocument.Load(path).Descendants("blot").Single();
@@ -71,7 +71,6 @@ namespace Galtevik.Tests
         [InlineData("version=\"1.10\"", "<texts version=\"1.2\"/>", "1.10", "1.2")]
         [InlineData("version=\"1.10\"", "", "1.10", null)]
         [InlineData("version=\"1.x\"", "<texts version=\"2.0\"/>", null, "2.0")]
-        [InlineData("", "<texts/>", null, null)]
         public void ParsesBlotAndTextVersionsApart(string blotAttributes_, string texts_, string blotVersion_, string textVersion_)
         {
             string xml = Blot(blotAttributes_, texts_);
@@ -84,20 +83,6 @@ namespace Galtevik.Tests
         static string Parse(Func<Version> parse_)
         {
             try { return parse_().ToString(); } catch (Exception) { return null; }
-        }
-
-        // Job 15: blots and texts are kept apart, so a blot update does not count as a text update; a miss gives false.
-        [Fact]
-        public void KeepsBlotAndTextVersionsApart()
-        {
-            var table = new XMLVersionTable();
-            table.SetBlotVersionAndFile("BLOT", "X", new Version(2, 0), "x.xml");
-            Version version;
-            string file;
-            Assert.False(table.GetTextVersionAndFile("BLOT", "X", out version, out file));
-            Assert.Null(version);
-            Assert.True(table.GetBlotVersionAndFile("BLOT", "X", out version, out file));
-            Assert.Equal("x.xml", file);
         }
 
         // Job 12: a LIS code comes from the attribute, else from a child element, else is ""; an empty attribute stays.

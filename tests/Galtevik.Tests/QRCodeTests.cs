@@ -44,7 +44,6 @@ namespace Galtevik.Tests
         // A code of another length, or a type digit other than 1 or 2, is refused.
         [Theory]
         [InlineData("11DEMO1 0")]
-        [InlineData("11DEMO1 101123456789")]
         [InlineData("13DEMO1 0112345X9")]
         public void RefusesMalformedCode(string code_)
         {

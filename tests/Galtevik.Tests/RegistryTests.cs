@@ -98,8 +98,8 @@ namespace Galtevik.Tests
             }
         }
 
-        // Job 10: the CSV export menu item follows the machine-wide value when there is one, else the user's, else
-        // shows.
+        // Job 10: the CSV menu setting, which shows the CSV export menu item, takes the machine-wide value when there
+        // is one, else the user's, else true.
         [Theory]
         [InlineData("False", "True", false)]
         [InlineData(null, "False", false)]
