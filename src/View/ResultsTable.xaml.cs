@@ -77,8 +77,9 @@ namespace Galtevik.View
         {
             var source = sender as DataGridCell;
 
-            // Cells in edit mode are left alone, so the click reaches the editor.
-            if (source == null || source.IsEditing)
+            // Cells in edit mode, and the second click of a double-click, are left alone, so the
+            // click reaches the editor or the cell.
+            if (source == null || source.IsEditing || e.ClickCount > 1)
             {
                 return;
             }

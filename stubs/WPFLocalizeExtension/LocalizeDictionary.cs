@@ -1,5 +1,5 @@
 // Stand-in for WPFLocalizeExtension's LocalizeDictionary: the cultures the program's resources ship,
-// and the switch of the UI culture the resources are read in.
+// and the switch of the thread's culture and of the UI culture the resources are read in.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -58,6 +58,7 @@ namespace WPFLocalizeExtension.Engine
 			set
 			{
 				Thread.CurrentThread.CurrentUICulture = value;
+				Thread.CurrentThread.CurrentCulture = value;
 				CultureInfo.DefaultThreadCurrentUICulture = value;
 			}
 		}

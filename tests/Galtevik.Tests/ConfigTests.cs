@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
 using Galtevik.Model;
+using WPFLocalizeExtension.Engine;
 using Xunit;
 
 // The tables, settings and registry under test are shared by the whole process.
@@ -99,8 +100,8 @@ namespace Galtevik.Tests
             Assert.Equal(expected_, table.Codes[Tuple.Create("BLOT", "X")].TestCodes["T"]);
         }
 
-        // Job 7: a line is named by the blot's text in the current culture (en-US when the culture has no name), or
-        // by its own name when there is no text.
+        // Jobs 7 and 16: a line is named by the blot's text in the chosen language (en-US when the culture has no
+        // name), or by its own name when there is no text.
         [Theory]
         [InlineData("en-US", "Antigen 1")]
         [InlineData("", "Antigen 1")]
@@ -109,8 +110,9 @@ namespace Galtevik.Tests
         {
             foreach (string path in Directory.GetFiles(Config("texts"), "*.xml"))
                 TextTable.Parse(File.ReadAllText(path));
-            CultureInfo saved = Thread.CurrentThread.CurrentCulture;
-            Thread.CurrentThread.CurrentCulture = CultureInfo.GetCultureInfo(culture_);
+            CultureInfo saved = Thread.CurrentThread.CurrentCulture, savedUI = Thread.CurrentThread.CurrentUICulture;
+            // The language is switched as start-up and the settings window switch it.
+            LocalizeDictionary.Instance.Culture = CultureInfo.GetCultureInfo(culture_);
             try
             {
                 Assert.Equal(expected_, new Line("BLOT", "Demo Panel", 16, 0, 0, "Ag-1").LocalizedName);
@@ -118,6 +120,7 @@ namespace Galtevik.Tests
             finally
             {
                 Thread.CurrentThread.CurrentCulture = saved;
+                Thread.CurrentThread.CurrentUICulture = savedUI;
             }
         }
     }
