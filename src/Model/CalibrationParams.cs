@@ -59,6 +59,8 @@ namespace Galtevik.Model
                 settings.Write("extended_gamma", ExtendedGamma.ToString(CultureInfo.InvariantCulture), Microsoft.Win32.RegistryValueKind.String);
                 if (ExtendedBrightness.HasValue)
                     settings.Write("extended_brightness", ExtendedBrightness.Value.ToString(CultureInfo.InvariantCulture), Microsoft.Win32.RegistryValueKind.String);
+                else
+                    settings.DeleteKey("extended_brightness");
             }
         }
 
@@ -141,7 +143,8 @@ namespace Galtevik.Model
                 }
             }
             bool extended2;
-            if (calibrated2 != null &&
+            // The user's extended values go with the user's calibration, so only when it was taken above
+            if (calibrated2 != null && res.Calibrated == DateTime.FromBinary(calibrated2.Value) &&
                 bool.TryParse(settings.Read("extended") as string, out extended2))
             {
                 if (extended2)
@@ -194,20 +197,23 @@ namespace Galtevik.Model
                     Calibrate = "" + Calibrate
                         + ":" + ((double)ExtendedBrightness).ToString(CultureInfo.InvariantCulture);
             }
-            Process procQ = new Process();
-            procQ.StartInfo = new ProcessStartInfo();
-            procQ.StartInfo.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;  // directory contains exiv2.exe
-            procQ.StartInfo.FileName = "exiv2.exe";
-            procQ.StartInfo.Arguments = "-c \"" + Calibrate + "\" \"" + filename_ + "\"";
-            procQ.StartInfo.UseShellExecute = false;
-            procQ.StartInfo.CreateNoWindow = true;
-            procQ.Start();
-            procQ.WaitForExit();
+            using (Process procQ = new Process())
+            {
+                procQ.StartInfo = new ProcessStartInfo();
+                procQ.StartInfo.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;  // directory contains exiv2.exe
+                procQ.StartInfo.FileName = "exiv2.exe";
+                procQ.StartInfo.Arguments = "-c \"" + Calibrate + "\" \"" + filename_ + "\"";
+                procQ.StartInfo.UseShellExecute = false;
+                procQ.StartInfo.CreateNoWindow = true;
+                procQ.Start();
+                procQ.WaitForExit();
+            }
         }
 
         public static CalibrationParams LoadFromMetadata(string filename_)
         {
-            Process procQ = new Process()
+            string output;
+            using (Process procQ = new Process()
             {
                 StartInfo = new ProcessStartInfo()
                 {
@@ -218,10 +224,12 @@ namespace Galtevik.Model
                     RedirectStandardOutput = true,
                     CreateNoWindow = true
                 }
-            };
-            procQ.Start();
-            string output = procQ.StandardOutput.ReadToEnd();
-            procQ.WaitForExit();
+            })
+            {
+                procQ.Start();
+                output = procQ.StandardOutput.ReadToEnd();
+                procQ.WaitForExit();
+            }
 
             string[] Value = output.Split(':');
             double calDark, calWhite, calGamma;

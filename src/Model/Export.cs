@@ -260,7 +260,10 @@ namespace Galtevik.Model
                 csvOut.Append(Galtevik.Resources.Resources.ReportDescription).Append(CSVSep);
                 foreach (GStrip strip in ResultsVM.Results)
                 {
-                    csvOut.Append(((strip.Description != null) ? (strip.Description) : ("")) ).Append(CSVSep).Append(CSVSep);
+                    string description = (strip.Description != null) ? (strip.Description) : ("");
+                    // A description holding the separator, a quote or a line break goes in quotes, its quotes doubled
+                    if (description.IndexOfAny((CSVSep + "\"\r\n").ToCharArray()) >= 0) description = "\"" + description.Replace("\"", "\"\"") + "\"";
+                    csvOut.Append(description).Append(CSVSep).Append(CSVSep);
                 }
                 csvOut.AppendLine();
 
@@ -328,15 +331,15 @@ namespace Galtevik.Model
                     foreach (GStrip strip in ResultsVM.Results)
                     {
                         var ltest = strip.Tests.FirstOrDefault(ttt => ttt.Name == testStrip);
-                        if (ltest != null && ltest.Value == (uint)strip_info.POSITIVE)
+                        if (ltest != null && (ltest.Value & (uint)strip_info.POSITIVE) != 0)
                         {
                             csvOut.Append(Galtevik.Resources.Resources.AsignmentTextPositive);
                         }
-                        else if (ltest != null && ltest.Value == (uint)strip_info.NEGATIVE)
+                        else if (ltest != null && (ltest.Value & (uint)strip_info.NEGATIVE) != 0)
                         {
                             csvOut.Append(Galtevik.Resources.Resources.AsignmentTextNegative);
                         }
-                        else if (ltest != null && ltest.Value == (uint)strip_info.BORDERLINE)
+                        else if (ltest != null && (ltest.Value & (uint)strip_info.BORDERLINE) != 0)
                         {
                             csvOut.Append(Galtevik.Resources.Resources.AsignmentTextBorderline);
                         }
@@ -369,7 +372,7 @@ namespace Galtevik.Model
             string appVersionStr = "";
             if (appVersion != null)
             {
-                appVersionStr = "" + appVersion.Major + "." + appVersion.Minor + "." + appVersion.Revision;
+                appVersionStr = "" + appVersion.Major + "." + appVersion.Minor + "." + appVersion.Build;
             }
 
             LISExport outputLIS = new LISExport(ProtocolInfoVM.SelectedType, ProtocolInfoVM.SelectedName, ProtocolInfoVM.SelectedBatch, selectedStrips, Author, appVersionStr, Settings.ExportDir, LISCodesTable);

@@ -176,6 +176,7 @@ namespace Galtevik.Model
             Version = null;
             Material = null;
             IsQR = false;
+            UseConjugateControl = false;
         }
         /// <summary>
         /// Metoda pro zpracování testovacího kódu

@@ -744,12 +744,12 @@ namespace Galtevik.Model
 						NumOutsideLines = NumOutsideLines + 1;
 					}
 					if ((res_a & line.UNCLEAR) != 0 || (res_a & line.BROKEN) != 0) NumUnclearLines = NumUnclearLines + 1;
-					if (img.Lines[i].TestNumber != last_test_number && last_test_number >= 0) {
+					if (i < img.Lines.Count && img.Lines[i].TestNumber != last_test_number && last_test_number >= 0) {
 						row.Borders.Top.Width = Unit.FromMillimeter(OuterBorderWidht);
 					}
-					last_test_number = img.Lines[i].TestNumber;
+					if (i < img.Lines.Count) last_test_number = img.Lines[i].TestNumber;
 				    for (int oi = 0; oi < _name.Lines.Count; oi++) {                        
-				        if(oi<img.Lines.Count && img.Lines[oi].Assignment==strip_info.POSITIVE && img.Lines[oi].IsAntigenWarning) {
+				        if(oi<img.Lines.Count && (img.Lines[oi].Assignment & strip_info.POSITIVE) != 0 && img.Lines[oi].IsAntigenWarning) {
 				            HasAntigenWarnings = true;
 				        }
 				    }
@@ -873,7 +873,7 @@ namespace Galtevik.Model
             for(int i=0;i<_name.Lines.Count;i++) {
                 if(i<strip_.Lines.Count) {
                     var line_=strip_.Lines[i];
-                    if (line_.Assignment== strip_info.POSITIVE) {
+                    if ((line_.Assignment & strip_info.POSITIVE) != 0) {
                         string lang = (string.IsNullOrEmpty(CultureInfo.CurrentCulture.Name)) ? "en-US" : CultureInfo.CurrentCulture.Name;
                         string assoc = TextTable.GetText(_type, _name.Name, line_.Name + ".asociation", lang);
                         if ((assoc != null) && (!association_hash.Contains(assoc))) {
@@ -1070,6 +1070,7 @@ namespace Galtevik.Model
 				p.Format.Alignment = ParagraphAlignment.Left;
 				p.Format.Font.Bold = true;
 				p.Format.Font.Size = 7;
+                NumStartLineFails = 0;
                 p.Format.Font.Name = "Arial Unicode MS";
             }
 			if (NumAntigenWarnings > 0) {
@@ -1087,10 +1088,10 @@ namespace Galtevik.Model
 						p.Format.Alignment = ParagraphAlignment.Left;
 						p.Format.Font.Bold = true;
 						p.Format.Font.Size = 7;
-						NumOutsideLines = 0;
 						p.Format.Font.Name = "Arial Unicode MS";
 					}
 				}
+				NumAntigenWarnings = 0;
 			}
 			if (NumRefLineFails > 0) {
 				row = table_.AddRow();
@@ -1100,6 +1101,7 @@ namespace Galtevik.Model
 				p.Format.Alignment = ParagraphAlignment.Left;
 				p.Format.Font.Bold = true;
 				p.Format.Font.Size = 7;
+                NumRefLineFails = 0;
                 p.Format.Font.Name = "Arial Unicode MS";
             }
 			if (NumUnclearLines > 0) {
@@ -1155,6 +1157,7 @@ namespace Galtevik.Model
 				p.Format.Font.Bold = true;
 				p.Format.Font.Size = 7;
                 NumOutsideLines = 0;
+                NumConjugateFails = 0;
                 p.Format.Font.Name = "Arial Unicode MS";
             }
 		}

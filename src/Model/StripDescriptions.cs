@@ -110,7 +110,7 @@ namespace Galtevik.Model
             {
                 writer.WriteStartDocument();
                 writer.WriteStartElement("descriptions");
-                foreach (var elem in _descriptions)
+                foreach (var elem in Descriptions)
                 {
                     //rodic element
                     writer.WriteStartElement("description");

@@ -17,7 +17,7 @@ namespace Galtevik.Model
         {
             // GetText and SetText must build the key in the same order: protocol, blot, id,
             // language.
-            string key = protocol_ + blot_ + id_ + lang_;
+            string key = protocol_ + "\0" + blot_ + "\0" + id_ + "\0" + lang_;
             if (_dict.Keys.Contains(key))
             {
                 return _dict[key];
@@ -31,7 +31,7 @@ namespace Galtevik.Model
 
         public static void SetText(string protocol_, string blot_, string id_, string lang_, string text_)
         {
-            string key = protocol_ + blot_ + id_ + lang_;
+            string key = protocol_ + "\0" + blot_ + "\0" + id_ + "\0" + lang_;
             _dict[key] = text_;
         }
 

@@ -175,5 +175,14 @@ namespace Galtevik.Resources {
                 return ResourceManager.GetString("ScannerGeneralError", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The texts folder was not found..
+        /// </summary>
+        public static string TextsFolderNotFound {
+            get {
+                return ResourceManager.GetString("TextsFolderNotFound", resourceCulture);
+            }
+        }
     }
 }

@@ -144,7 +144,7 @@ namespace Galtevik.View
 		{
 			if (null != content && content.ActualHeight != 0 && content.ActualWidth != 0)
 			{
-				zoomAndPanControl.ZoomTo(rect);
+				zoomAndPanControl.AnimatedZoomTo(rect);
 			}
 		}
 		#endregion

@@ -176,29 +176,31 @@ namespace Galtevik.ViewModel
 			string tempfile = Path.Combine(tmpdir, Path.GetFileName(fileName));
 			try
 			{
-				WebClient wc = new WebClient();
-				switch (Settings.ProxyType)
+				using (WebClient wc = new WebClient())
 				{
-					case ProxyType.None:
-						// An empty WebProxy sends requests directly.
-						wc.Proxy = new WebProxy(); //This is the same as no proxy
-						break;
-					case ProxyType.SystemDefault:
-						wc.Proxy = WebRequest.GetSystemWebProxy();
-						break;
-					case ProxyType.Manual:
-						// Do not set anything without http in the beginning
-						string prefix = "http://";
-						string proxyAddress = Settings.ProxyAddress;
-						if (proxyAddress.Length > 0 && proxyAddress.IndexOf(prefix) == 0)
-						{
-							proxyAddress = proxyAddress.Substring(prefix.Length);
-						}
-						wc.Proxy = new WebProxy(proxyAddress, (int)Settings.ProxyPort);
-						break;
+					switch (Settings.ProxyType)
+					{
+						case ProxyType.None:
+							// An empty WebProxy sends requests directly.
+							wc.Proxy = new WebProxy(); //This is the same as no proxy
+							break;
+						case ProxyType.SystemDefault:
+							wc.Proxy = WebRequest.GetSystemWebProxy();
+							break;
+						case ProxyType.Manual:
+							// Do not set anything without http in the beginning
+							string prefix = "http://";
+							string proxyAddress = Settings.ProxyAddress;
+							if (proxyAddress.Length > 0 && proxyAddress.IndexOf(prefix) == 0)
+							{
+								proxyAddress = proxyAddress.Substring(prefix.Length);
+							}
+							wc.Proxy = new WebProxy(proxyAddress, (int)Settings.ProxyPort);
+							break;
+					}
+					wc.DownloadFile(uri, tempfile);
+					return tempfile;
 				}
-				wc.DownloadFile(uri, tempfile);
-				return tempfile;
 			}
 			catch (Exception)
 			{

@@ -276,29 +276,31 @@ namespace Galtevik.ViewModel
             string resultFile = Path.Combine(resultPath, Path.GetFileName(fileName));
             try
             {
-                WebClient client = new WebClient();
-                switch (Settings.ProxyType)
+                using (WebClient client = new WebClient())
                 {
-                    case ProxyType.None:
-                        // An empty WebProxy forces a direct connection, even when a system proxy
-                        // is configured.
-                        client.Proxy = new WebProxy();
-                        break;
-                    case ProxyType.SystemDefault:
-                        client.Proxy = WebRequest.GetSystemWebProxy();
-                        break;
-                    case ProxyType.Manual:
-                        string prefix = "http://";
-                        string proxyUrl = Settings.ProxyAddress;
-                        if (proxyUrl.Length > 0 && proxyUrl.IndexOf(prefix) == 0)
-                        {
-                            proxyUrl = proxyUrl.Substring(prefix.Length);
-                        }
-                        client.Proxy = new WebProxy(proxyUrl, (int)Settings.ProxyPort);
-                        break;
+                    switch (Settings.ProxyType)
+                    {
+                        case ProxyType.None:
+                            // An empty WebProxy forces a direct connection, even when a system proxy
+                            // is configured.
+                            client.Proxy = new WebProxy();
+                            break;
+                        case ProxyType.SystemDefault:
+                            client.Proxy = WebRequest.GetSystemWebProxy();
+                            break;
+                        case ProxyType.Manual:
+                            string prefix = "http://";
+                            string proxyUrl = Settings.ProxyAddress;
+                            if (proxyUrl.Length > 0 && proxyUrl.IndexOf(prefix) == 0)
+                            {
+                                proxyUrl = proxyUrl.Substring(prefix.Length);
+                            }
+                            client.Proxy = new WebProxy(proxyUrl, (int)Settings.ProxyPort);
+                            break;
+                    }
+                    client.DownloadFile(filePath, resultFile);
+                    return resultFile;
                 }
-                client.DownloadFile(filePath, resultFile);
-                return resultFile;
             }
             catch (Exception)
             {
@@ -361,6 +363,8 @@ namespace Galtevik.ViewModel
                     }
                     else
                     {
+                        // The rows of an earlier list would be looked up under the new source, so they go.
+                        UpdatableItems.Clear();
                         TaskDialogLocalizedWrapper.ShowMessage(System.Windows.Application.Current.Windows.OfType<Window>().SingleOrDefault(x => x.IsActive), AppErrorMessages.ParsingFileError, AppErrorMessages.MessageBoxCaptionError,
                                                            TaskDialogInterop.TaskDialogCommonButtons.Ok, TaskDialogInterop.VistaTaskDialogIcon.Error);
                     }
@@ -395,6 +399,11 @@ namespace Galtevik.ViewModel
                         if (_updateFrom == UpdateFrom.Internet)
                         {
                             filePath = DownloadFile(item.NewFilename);
+                            if (filePath == null)
+                            {
+                                // A failed download was reported by DownloadFile; the row is skipped.
+                                continue;
+                            }
                         }
                         else
                         {

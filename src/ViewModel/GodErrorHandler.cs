@@ -14,11 +14,11 @@ namespace Galtevik.ViewModel
     {
         public static void HandleError(string errorCode)
         {
-            // This fallback text stays only when the lookup throws.
+            // This fallback text stays when the lookup throws or knows no such code.
             string errorText = "missing resources";
             try
             {
-                errorText = GodErrors.ResourceManager.GetString(errorCode);
+                errorText = GodErrors.ResourceManager.GetString(errorCode) ?? errorText;
             }
             catch(Exception)
             {
@@ -37,7 +37,7 @@ namespace Galtevik.ViewModel
             string errorText = "missing resources";
             try
             {
-                errorText = GodErrors.ResourceManager.GetString(errorCode);
+                errorText = GodErrors.ResourceManager.GetString(errorCode) ?? errorText;
             }
             catch (Exception)
             {

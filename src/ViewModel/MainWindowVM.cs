@@ -424,7 +424,7 @@ namespace Galtevik.ViewModel
 			}
 			else
 			{
-				TaskDialogLocalizedWrapper.ShowMessage(null, Galtevik.Resources.AppErrorMessages.BatchesFolderNotFound, Galtevik.Resources.AppErrorMessages.MessageBoxCaptionError, TaskDialogCommonButtons.OK, VistaTaskDialogIcon.Error);
+				TaskDialogLocalizedWrapper.ShowMessage(null, Galtevik.Resources.AppErrorMessages.TextsFolderNotFound, Galtevik.Resources.AppErrorMessages.MessageBoxCaptionError, TaskDialogCommonButtons.OK, VistaTaskDialogIcon.Error);
 			}
 
 			GodNotBusy = true;
@@ -935,12 +935,16 @@ namespace Galtevik.ViewModel
 			};
 
 			// The wait cursor is disposed and the god released after any outcome, including errors
-			// caught above.
-			worker.RunWorkerCompleted += delegate
+			// caught above; any other error the worker ended with is shown.
+			worker.RunWorkerCompleted += delegate(object s, RunWorkerCompletedEventArgs e)
 			{
 				dispatcher.Invoke(new Action(() =>
 					{
 						w.Dispose();
+						if(e.Error != null)
+						{
+							TaskDialogLocalizedWrapper.ShowMessage(null, e.Error.Message, Galtevik.Resources.AppErrorMessages.MessageBoxCaptionError, TaskDialogCommonButtons.OK, VistaTaskDialogIcon.Error);
+						}
 					}
 				));
 				GodNotBusy = true;

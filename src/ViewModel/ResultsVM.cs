@@ -330,6 +330,7 @@ namespace Galtevik.ViewModel
 								// library value.
 								bool is_disabled = (t.Value & TEST_DISABLED) != 0;
 								if (contains_result && !is_disabled) { t.Value = si.results[t.Name]; }
+								if (!is_disabled && (t.Value & tl.exported.strip_info.POSITIVE) != 0) { containsPositive = true; }
 							}
 						}
 						else
@@ -346,12 +347,13 @@ namespace Galtevik.ViewModel
 										gstrip.Tests.Add(new Test { Name = test_name, Value = TEST_DISABLED });
 									}
 								}
+								// A test without a result keeps its place, so the test columns stay in order.
+								else { gstrip.Tests.Add(new Test { Name = test_name, Value = ProtocolInfo.SelectedTests.Contains(test_name) ? tl.exported.strip_info.UNASSIGNABLE : TEST_DISABLED }); }
 							}
 						}
 						
-						// containsPositive can only be set on the rebuild path. When any enabled
-						// test is positive, antigen warnings are cleared from every line not
-						// marked as independent.
+						// When any enabled test is positive, antigen warnings are cleared from every
+						// line not marked as independent.
 						if (containsPositive)
 						{
 							foreach (Line line in gstrip.Lines)
@@ -669,8 +671,10 @@ namespace Galtevik.ViewModel
 				{
 					// The strip must be run to all_done before AddResult, which fills nothing at
 					// an earlier stage.
-					_god.run_strip_until(tl.exported.stage.all_done, gstrip.StripNumber - 1);
-					AddResult(gstrip, false);
+					try {
+						_god.run_strip_until(tl.exported.stage.all_done, gstrip.StripNumber - 1);
+						AddResult(gstrip, false);
+					} catch (tl.exported.error e) { GodErrorHandler.HandleError(e.code); }
 				} else {
 					RemoveResult(gstrip);
 				}

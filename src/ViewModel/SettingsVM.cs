@@ -669,12 +669,12 @@ namespace Galtevik.ViewModel
 							{
 								if (e.Error is tl.exported.error)
 								{
-									// If the resource lookup throws, this text stays; an unknown
-									// code makes GetString return null and leaves the label empty.
+									// If the resource lookup throws or knows no such code, this
+									// text stays.
 									string errMsg = "missing resources";
 									try
 									{
-										errMsg = Galtevik.Resources.GodErrors.ResourceManager.GetString(((tl.exported.error)e.Error).code);
+										errMsg = Galtevik.Resources.GodErrors.ResourceManager.GetString(((tl.exported.error)e.Error).code) ?? errMsg;
 									}
 									catch (Exception) { }
 
@@ -791,7 +791,9 @@ namespace Galtevik.ViewModel
 					Galtevik.Model.Settings.GodLogPrefix = LogPrefix;
 					if (_god != null)
 					{
-						_god.set_log_dir(LogDir, LogPrefix);
+						// A library error here is shown, and the other settings are still written.
+						try { _god.set_log_dir(LogDir, LogPrefix); }
+						catch (tl.exported.error err) { GodErrorHandler.HandleError(err.code); }
 					}
 				}
 
@@ -800,7 +802,8 @@ namespace Galtevik.ViewModel
 					Galtevik.Model.Settings.GodLogLevel = LogLevel;
 					if (_god != null)
 					{
-						_god.log_level = LogLevel;
+						try { _god.log_level = LogLevel; }
+						catch (tl.exported.error err) { GodErrorHandler.HandleError(err.code); }
 					}
 				}
 				if (_configFileDirty)
@@ -924,7 +927,11 @@ namespace Galtevik.ViewModel
 		public void Reset()
 		{
 			// The pending values stay in their fields but are ignored while the flags are false;
-			// only Dirty is raised here.
+			// every property is raised here, and other views get the stored display type back.
+			if (_displayValueTypeDirty)
+			{
+				App.Messenger.NotifyColleagues("Line display value changed", Galtevik.Model.Settings.DisplayValueType);
+			}
 			_configFileDirty =
 			_languageDirty =
 			_logDirDirty =
@@ -944,7 +951,7 @@ namespace Galtevik.ViewModel
 			_lisExportPositiveBorderlineOnlyDirty =
 			_precalibratedScannerDirty =
 			false;
-			RaisePropertyChanged("Dirty");
+			RaisePropertyChanged(String.Empty);
 		}
 	}
 

@@ -111,8 +111,9 @@ namespace Galtevik.Tests
             Assert.Equal(expected_, Settings.ShowExportCSVInMenu);
         }
 
-        // Jobs 4 and 16: a scan takes the scanner's stored calibration, the newer of the machine-wide and the user's.
-        // Stored here in the form CalibrationParams.SaveToRegistry writes, which needs App and so cannot run here.
+        // Jobs 4 and 16: a scan takes the scanner's stored calibration, the newer of the machine-wide and the user's,
+        // with the extended values of that one only (here the user's alone are extended). Stored here in the form
+        // CalibrationParams.SaveToRegistry writes, which needs App and so cannot run here.
         [Theory]
         [InlineData(-1, -1, null)]
         [InlineData(3, -1, 0.1)]
@@ -125,6 +126,7 @@ namespace Galtevik.Tests
             StoreCalibration(Registry.CurrentUser, userDaysAgo_, "0.2");
             CalibrationParams calibration = CalibrationParams.LoadFromRegistry("test-scanner");
             Assert.Equal(expectedDark_, calibration == null ? (double?)null : calibration.Dark);
+            Assert.Equal(expectedDark_ == 0.2, calibration != null && calibration.Extended);
         }
 
         static void StoreCalibration(RegistryKey hive_, int daysAgo_, string dark_)
@@ -136,7 +138,9 @@ namespace Galtevik.Tests
             Store(hive_, ScannerKey, "gamma", "1");
             Store(hive_, ScannerKey, "brightness", "0");
             Store(hive_, ScannerKey, "contrast", "0");
-            Store(hive_, ScannerKey, "extended", "False");
+            Store(hive_, ScannerKey, "extended", hive_ == Registry.CurrentUser ? "True" : "False");
+            foreach (string name in new[] { "extended_saturation", "extended_contrast", "extended_gamma" })
+                Store(hive_, ScannerKey, name, "1");
         }
 
         // Job 6: before each analysis the oldest log folders go until fewer than MaxNumLogFolders are left, then a new

@@ -61,8 +61,8 @@ namespace Galtevik.Tests
             }
         }
 
-        // Job 13: descriptions saved to a file load back the same, accents too, in place of those held before.
-        // Made without the constructor, which registers with App.Messenger and so needs WPF.
+        // Job 13: descriptions saved to a file load back the same, accents too, in place of those held before; a set
+        // with none yet saves an empty file. Made without the constructor, which registers with App.Messenger and so needs WPF.
         [Fact]
         public void DescriptionsLoadBackWhatWasSaved()
         {
@@ -77,6 +77,9 @@ namespace Galtevik.Tests
                 saved.SaveXml(file);
                 loaded.LoadXml(file);
                 Assert.Equal(saved.Descriptions, loaded.Descriptions);
+                ((StripDescriptions)FormatterServices.GetUninitializedObject(typeof(StripDescriptions))).SaveXml(file);
+                loaded.LoadXml(file);
+                Assert.Empty(loaded.Descriptions);
             }
             finally
             {
