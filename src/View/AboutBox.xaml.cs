@@ -53,13 +53,13 @@ namespace Galtevik.View
         {
             get
             {
-                string ProductTitleAbout = "Immunoblot Software";
-                if (string.IsNullOrEmpty(ProductTitleAbout))
+                string productTitle = "Immunoblot Software";
+                if (string.IsNullOrEmpty(productTitle))
                 {
-                    ProductTitleAbout = Path.GetFileNameWithoutExtension(Assembly.GetExecutingAssembly().CodeBase);
+                    productTitle = Path.GetFileNameWithoutExtension(Assembly.GetExecutingAssembly().CodeBase);
 
                 }
-                return ProductTitleAbout;
+                return productTitle;
             }
         }
 
@@ -70,16 +70,16 @@ namespace Galtevik.View
         {
             get
             {
-                string versLabelAbout = string.Empty;
+                string version = string.Empty;
                 if (Assembly.GetExecutingAssembly().GetName().Version != null)
                 {
-                    versLabelAbout = "1.9.0";
+                    version = "1.9.0";
                 }
                 else
                 {
-                    versLabelAbout = GetLogicalResourceString(xPathVersion);
+                    version = GetLogicalResourceString(xPathVersion);
                 }
-                return versLabelAbout;
+                return version;
             }
         }
 
@@ -92,13 +92,13 @@ namespace Galtevik.View
         {
             get
             {
-                string versLabelAbout = string.Empty;
+                string version = string.Empty;
                 if (DataContext is MainWindowVM)
                 {
-                    versLabelAbout = (DataContext as MainWindowVM).GodVersion;
+                    version = (DataContext as MainWindowVM).GodVersion;
                 }
 
-                return versLabelAbout;
+                return version;
             }
         }
         /// <summary>
@@ -160,7 +160,7 @@ namespace Galtevik.View
         /// </summary>
         private string CalculatePropertyValue<T>(string propertyName, string xpathQuery)
         {
-            string propertyAbout = string.Empty;
+            string result = string.Empty;
 
             object[] arrCustomAttributes = Assembly.GetExecutingAssembly().GetCustomAttributes(typeof(T), false);
 
@@ -171,16 +171,16 @@ namespace Galtevik.View
                 PropertyInfo pi = attrInstance.GetType().GetProperty(propertyName, BindingFlags.Instance | BindingFlags.Public);
                 if (pi != null)
                 {
-                    propertyAbout = pi.GetValue(arrCustomAttributes[0], null) as string;
+                    result = pi.GetValue(arrCustomAttributes[0], null) as string;
                 }
             }
 
-            if (propertyAbout == string.Empty)
+            if (result == string.Empty)
             {
-                propertyAbout = GetLogicalResourceString(xpathQuery);
+                result = GetLogicalResourceString(xpathQuery);
             }
 
-            return propertyAbout;
+            return result;
         }
 
         #endregion Private Methods
@@ -212,7 +212,7 @@ namespace Galtevik.View
 
         protected virtual string GetLogicalResourceString(string xpathQuery)
         {
-            string resultAbout = string.Empty;
+            string result = string.Empty;
 
             XmlDocument doc = ResourceXmlDocument;
 
@@ -220,23 +220,23 @@ namespace Galtevik.View
             {
                 // The document root is ApplicationInfo, so every path starts with it; the XData
                 // sets xmlns="" so these unprefixed names match.
-                XmlNode foundNodeAbout = doc.SelectSingleNode(xpathQuery);
+                XmlNode node = doc.SelectSingleNode(xpathQuery);
 
-                if (foundNodeAbout != null)
+                if (node != null)
                 {
-                    if (foundNodeAbout is XmlAttribute)
+                    if (node is XmlAttribute)
                     {
                         //  XmlAttribute
-                        resultAbout = foundNodeAbout.Value;
+                        result = node.Value;
                     }
                     else
                     {
                         // Must be XmlElement
-                        resultAbout = foundNodeAbout.InnerText;
+                        result = node.InnerText;
                     }
                 }
             }
-            return resultAbout;
+            return result;
         }
         #endregion Protected Methods
 

@@ -17,7 +17,7 @@ namespace Galtevik.View
         /// Only double-clicks act: after confirmation, the owning strip and the line are sent to
         /// the messenger, and the line's OVERTURNED bit decides whether it is excluded or restored.
         /// </summary>
-        private void MouseDown(object sender, MouseButtonEventArgs e)
+        private void LineMouseDown(object sender, MouseButtonEventArgs e)
         {
             if (e.ClickCount == 2)
             {
@@ -36,7 +36,7 @@ namespace Galtevik.View
 			    // A clear OVERTURNED bit means the line is still counted, so confirming sends
 			    // "GStrip line overturned"; otherwise it sends "GStrip line revert". These strings
 			    // must match the receivers' registrations.
-			    if ((l.Assignment & (uint) tl.exported.line.OVERTURNED) == 0)
+			    if ((l.Assignment & tl.exported.line.OVERTURNED) == 0)
 			    {
 				// The dialog is owned by the currently active window, or by none when no window is
 				// active.

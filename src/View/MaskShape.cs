@@ -36,7 +36,7 @@ namespace Galtevik.View
         private static object CoerceInner(DependencyObject d, object value)
         {
             MaskShape m = (MaskShape)d;
-            System.Windows.Rect outer = (System.Windows.Rect)m.Outer;
+            System.Windows.Rect outer = m.Outer;
 	    if (value is System.Windows.Rect)
 	    {
 		System.Windows.Rect inner = (System.Windows.Rect)value;
@@ -66,8 +66,8 @@ namespace Galtevik.View
 	private static object CoerceAngle(DependencyObject d, object value)
 	{
 	    MaskShape m = (MaskShape)d;
-	    System.Windows.Rect outer = (System.Windows.Rect)m.Outer;
-	    System.Windows.Rect inner = (System.Windows.Rect)m.Inner;
+	    System.Windows.Rect outer = m.Outer;
+	    System.Windows.Rect inner = m.Inner;
 	    if (value is double)
 	    {
 		double angle = (double)value;

@@ -69,10 +69,10 @@ namespace Galtevik.View
 			zoomAndPanControl = GetTemplateChild("PART_zoomAndPanControl") as ZoomAndPanControl;
 			if (null != zoomAndPanControl)
 			{
-				zoomAndPanControl.MouseUp += MouseUp;
-				zoomAndPanControl.MouseDown += MouseDown;
-				zoomAndPanControl.MouseMove += MouseMove;
-				zoomAndPanControl.MouseWheel += MouseWheel;
+				zoomAndPanControl.MouseUp += ZoomAndPanControlMouseUp;
+				zoomAndPanControl.MouseDown += ZoomAndPanControlMouseDown;
+				zoomAndPanControl.MouseMove += ZoomAndPanControlMouseMove;
+				zoomAndPanControl.MouseWheel += ZoomAndPanControlMouseWheel;
 			}
 
 			dragZoomCanvas = GetTemplateChild("PART_dragZoomCanvas") as Canvas;
@@ -164,7 +164,7 @@ namespace Galtevik.View
 
 		#region Event handlers
 
-		private void MouseDown(object sender, MouseButtonEventArgs e)
+		private void ZoomAndPanControlMouseDown(object sender, MouseButtonEventArgs e)
 		{
 			// Make sure to capture keyboard so that we can handle key-up events
 			content.Focus();
@@ -199,7 +199,7 @@ namespace Galtevik.View
 			}
 		}
 
-		private void MouseUp(object sender, MouseButtonEventArgs e)
+		private void ZoomAndPanControlMouseUp(object sender, MouseButtonEventArgs e)
 		{
 			if (mouseHandlingMode != MouseHandlingMode.None)
 			{
@@ -230,7 +230,7 @@ namespace Galtevik.View
 			}
 		}
 
-		private void MouseMove(object sender, MouseEventArgs e)
+		private void ZoomAndPanControlMouseMove(object sender, MouseEventArgs e)
 		{
 			if ( mouseHandlingMode == MouseHandlingMode.Panning )
 			{
@@ -238,8 +238,8 @@ namespace Galtevik.View
 				// The user is left-dragging the mouse.
 				// Pan the viewport by the appropriate amount.
 				//
-				Point curZoomAndPanControlMousePoint = e.GetPosition( content );
-				Vector dragOffset = curZoomAndPanControlMousePoint - origContentMouseDownPoint;
+				Point curContentMousePoint = e.GetPosition( content );
+				Vector dragOffset = curContentMousePoint - origContentMouseDownPoint;
                 zoomAndPanControl.ContentOffsetX -= dragOffset.X;
                 zoomAndPanControl.ContentOffsetY -= dragOffset.Y;
 
@@ -282,7 +282,7 @@ namespace Galtevik.View
 			}
 		}
 
-        private void MouseWheel(object sender, MouseWheelEventArgs e)
+        private void ZoomAndPanControlMouseWheel(object sender, MouseWheelEventArgs e)
         {
 			// The wheel is always handled. Only the sign of Delta counts: each event is one 0.1
 			// step about the cursor, and 0 does nothing.
