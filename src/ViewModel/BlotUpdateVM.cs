@@ -165,12 +165,11 @@ namespace Galtevik.ViewModel
                     XmlDocument doc = new XmlDocument();
                     doc.XmlResolver = null;
                     doc.LoadXml(xmlContent);
-                    doc.SelectSingleNode("test_line_clinical_diagnostics/immunoblot/blots/blot");
-                    string blotFilename = Path.GetFileName(filename_);
+                    string newFilename = Path.GetFileName(filename_);
                     // Rows keep only the bare file name, which Submit resolves against this
                     // directory.
                     _localUpdateRoot = Path.GetDirectoryName(filename_);
-                    string protocolType, blotName, textFilename;
+                    string protocolType, blotName, oldFilename;
                     Version xmlVersion, fileVersion;
                     try
                     {
@@ -178,9 +177,9 @@ namespace Galtevik.ViewModel
                         // A row is listed when nothing is installed or the installed version is
                         // lower. Version compares numerically: installed 1.2 against file 1.10 is
                         // listed, and equal versions are not.
-                        if (!_versionTable.GetBlotVersionAndFile(protocolType, blotName, out fileVersion, out textFilename) || fileVersion < xmlVersion)
+                        if (!_versionTable.GetBlotVersionAndFile(protocolType, blotName, out fileVersion, out oldFilename) || fileVersion < xmlVersion)
                         {
-                            UpdatableItems.Add(new UpdateInfo() { Type = UpdatableType.Blot, ProtocolType = protocolType, ProtocolName = blotName, OldVersion = fileVersion, NewVersion = xmlVersion, OldFilename = textFilename, NewFilename = blotFilename, Selected = true });
+                            UpdatableItems.Add(new UpdateInfo() { Type = UpdatableType.Blot, ProtocolType = protocolType, ProtocolName = blotName, OldVersion = fileVersion, NewVersion = xmlVersion, OldFilename = oldFilename, NewFilename = newFilename, Selected = true });
                         }
                     }
                     catch (Exception)
@@ -189,9 +188,9 @@ namespace Galtevik.ViewModel
                     try
                     {
                         _versionTable.ParseTextXml(xmlContent, out protocolType, out blotName, out xmlVersion);
-                        if (!_versionTable.GetTextVersionAndFile(protocolType, blotName, out fileVersion, out textFilename) || fileVersion < xmlVersion)
+                        if (!_versionTable.GetTextVersionAndFile(protocolType, blotName, out fileVersion, out oldFilename) || fileVersion < xmlVersion)
                         {
-                            UpdatableItems.Add(new UpdateInfo() { Type = UpdatableType.Text, ProtocolType = protocolType, ProtocolName = blotName, OldVersion = fileVersion, NewVersion = xmlVersion, OldFilename = textFilename, NewFilename = blotFilename, Selected = true });
+                            UpdatableItems.Add(new UpdateInfo() { Type = UpdatableType.Text, ProtocolType = protocolType, ProtocolName = blotName, OldVersion = fileVersion, NewVersion = xmlVersion, OldFilename = oldFilename, NewFilename = newFilename, Selected = true });
                         }
                     }
                     catch (Exception)
@@ -232,29 +231,29 @@ namespace Galtevik.ViewModel
                     string protocolType = blotElement.Attributes["protocol"].Value;
                     string blotName = blotElement.Attributes["name"].Value;
                     Version xmlVersion = new Version(blotElement.Attributes["version"].Value);
-                    string blotFilename = blotElement.Attributes["file"].Value;
+                    string newFilename = blotElement.Attributes["file"].Value;
 
                     Version fileVersion;
-                    string textFilename;
-                    if (!_versionTable.GetBlotVersionAndFile(protocolType, blotName, out fileVersion, out textFilename) || fileVersion < xmlVersion)
+                    string oldFilename;
+                    if (!_versionTable.GetBlotVersionAndFile(protocolType, blotName, out fileVersion, out oldFilename) || fileVersion < xmlVersion)
                     {
-                        UpdatableItems.Add(new UpdateInfo() { Type = UpdatableType.Blot, ProtocolType = protocolType, ProtocolName = blotName, OldVersion = fileVersion, NewVersion = xmlVersion, OldFilename = textFilename, NewFilename = blotFilename, Selected = true });
+                        UpdatableItems.Add(new UpdateInfo() { Type = UpdatableType.Blot, ProtocolType = protocolType, ProtocolName = blotName, OldVersion = fileVersion, NewVersion = xmlVersion, OldFilename = oldFilename, NewFilename = newFilename, Selected = true });
                     }
                 }
 
-                foreach (XmlNode blotElement in resourcesElement.SelectNodes("texts/text"))
+                foreach (XmlNode textElement in resourcesElement.SelectNodes("texts/text"))
                 {
-                    string protocolType = blotElement.Attributes["protocol"].Value;
+                    string protocolType = textElement.Attributes["protocol"].Value;
                     // Text entries name their blot in the "blot" attribute, not in "name".
-                    string blotName = blotElement.Attributes["blot"].Value;
-                    Version xmlVersion = new Version(blotElement.Attributes["version"].Value);
-                    string blotFilename = blotElement.Attributes["file"].Value;
+                    string blotName = textElement.Attributes["blot"].Value;
+                    Version xmlVersion = new Version(textElement.Attributes["version"].Value);
+                    string newFilename = textElement.Attributes["file"].Value;
 
                     Version fileVersion;
-                    string textFilename;
-                    if (!_versionTable.GetTextVersionAndFile(protocolType, blotName, out fileVersion, out textFilename) || fileVersion < xmlVersion)
+                    string oldFilename;
+                    if (!_versionTable.GetTextVersionAndFile(protocolType, blotName, out fileVersion, out oldFilename) || fileVersion < xmlVersion)
                     {
-                        UpdatableItems.Add(new UpdateInfo() { Type = UpdatableType.Text, ProtocolType = protocolType, ProtocolName = blotName, OldVersion = fileVersion, NewVersion = xmlVersion, OldFilename = textFilename, NewFilename = blotFilename, Selected = true });
+                        UpdatableItems.Add(new UpdateInfo() { Type = UpdatableType.Text, ProtocolType = protocolType, ProtocolName = blotName, OldVersion = fileVersion, NewVersion = xmlVersion, OldFilename = oldFilename, NewFilename = newFilename, Selected = true });
                     }
                 }
             }

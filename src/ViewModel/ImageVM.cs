@@ -204,8 +204,7 @@ namespace Galtevik.ViewModel
                                 bi.EndInit();
                             }
 
-                            var toBeLoaded = _god.input_image;
-                            _img.SetImage(ImageSerializer.convert(toBeLoaded, GodDPI, GodDPI));
+                            _img.SetImage(ImageSerializer.convert(_god.input_image, GodDPI, GodDPI));
 
                             //decode calibration
                             var cropped = new CroppedBitmap(_img.Source as BitmapSource, new Int32Rect(520, 1160, 160, 150));
@@ -409,7 +408,7 @@ namespace Galtevik.ViewModel
                         // top-left corner and a size in 96 DPI units.
                         gs.X = (c.X - sz.Width/2.0) * 96 / GodDPI;
                         gs.Y = (c.Y - sz.Height/2.0) * 96 / GodDPI;
-                        gs.Width = sz.Width * 96 / GodDPI; ;
+                        gs.Width = sz.Width * 96 / GodDPI;
                         gs.Height = sz.Height * 96 / GodDPI;
                         gs.Angle = gstrip_bbox.angle * 180 / Math.PI;
                         // Every strip starts out selected.
@@ -462,7 +461,7 @@ namespace Galtevik.ViewModel
             b.CopyPixels(p, stride, 0);
 
             //change DPI -> god works on 300 DPI resolution
-            _img.SetImage(BitmapSource.Create(w, h, 300.0, 300.0, PixelFormats.Bgr24, null, p, stride));
+            _img.SetImage(BitmapSource.Create(w, h, GodDPI, GodDPI, PixelFormats.Bgr24, null, p, stride));
 
             //serialize it into god
             var god_image = ImageSerializer.convert(_img.Source as BitmapSource);
@@ -622,15 +621,13 @@ namespace Galtevik.ViewModel
     {
         public object Convert(object[] values, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            var conta = values[0];
-            var giardia = values[1];
-            var code = values[2] as String;
+            var warningMessage = values[2] as String;
 
             String retString = "";
 
-            if (!String.IsNullOrEmpty(code))
+            if (!String.IsNullOrEmpty(warningMessage))
             {
-                retString = code;
+                retString = warningMessage;
             }
 
             return retString;

@@ -1361,13 +1361,13 @@ namespace Galtevik.ViewModel
 					// deleted recursively after printing.
 					string tempFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), @"Immunoblot\");
 					System.IO.Directory.CreateDirectory(tempFolder);
-					var pdfDocumentRenderer = CreatePdfReport(individual_, selection, tempFolder).DocumentRenderer;
-					if(pdfDocumentRenderer == null)
+					var documentRenderer = CreatePdfReport(individual_, selection, tempFolder).DocumentRenderer;
+					if(documentRenderer == null)
 					{
 						System.IO.Directory.Delete(tempFolder, true);
 						return;
 					}
-					var printDocument = new MigraDoc.Rendering.Printing.MigraDocPrintDocument(pdfDocumentRenderer)
+					var printDocument = new MigraDoc.Rendering.Printing.MigraDocPrintDocument(documentRenderer)
 					{
 						PrinterSettings = pd.PrinterSettings
 					};

@@ -365,7 +365,7 @@ namespace Galtevik.ViewModel
 						gstrip.TestsEdited();
 					} catch (tl.exported.error e) { GodErrorHandler.HandleError(e.code); }
 					
-					try { double f = _god.get_strip_function_scaling(gstrip.StripNumber-1); gstrip.Scale = f; }
+					try { gstrip.Scale = _god.get_strip_function_scaling(gstrip.StripNumber-1); }
 					catch (tl.exported.error e) { GodErrorHandler.HandleError(e.code); }
 				}
 			} catch (tl.exported.error e) { GodErrorHandler.HandleError(e.code); }
@@ -597,7 +597,6 @@ namespace Galtevik.ViewModel
 
 			// CultureInfo.InvariantCulture has an empty Name, so en-US is used in that case.
 			string culture = string.IsNullOrEmpty(System.Globalization.CultureInfo.CurrentCulture.Name) ? "en-US" : System.Globalization.CultureInfo.CurrentCulture.Name;
-			int j = 0;
 			foreach (string line in protocolName.Lines) {
 				System.Windows.FrameworkElementFactory lineCellTemplate = null;
 				// Reference gets its own cell. With a conjugate set, only the control line ending
@@ -623,7 +622,6 @@ namespace Galtevik.ViewModel
 				col2.Width = System.Windows.Controls.DataGridLength.SizeToHeader;
 				col2.MinWidth = 45;
 				this.TableColumns.Add(col2);
-				j++;
 			}
 			}
 		}

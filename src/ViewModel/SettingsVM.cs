@@ -187,11 +187,11 @@ namespace Galtevik.ViewModel
 							_languageCultureDict[localizedName] = ciMapped;
 						}
 					}
-					List<string> _languageCultureList = new List<string>(_languageCultureDict.Keys);
+					List<string> languageNames = new List<string>(_languageCultureDict.Keys);
 					// List<string>.Sort uses the current culture's comparison, so the order
 					// follows the display names, not culture codes.
-					_languageCultureList.Sort();
-					_languages = new ObservableCollection<string>(_languageCultureList);
+					languageNames.Sort();
+					_languages = new ObservableCollection<string>(languageNames);
 				}
 				return _languages;
 			}
@@ -416,7 +416,7 @@ namespace Galtevik.ViewModel
 				{
 					return Galtevik.Resources.Settings.CalibrationProtocolSeriesUndefined;
 				}
-				return _god.calibration_series(); ;
+				return _god.calibration_series();
 			}
 		}
 		#endregion Properties
@@ -748,7 +748,7 @@ namespace Galtevik.ViewModel
 		private tl.exported.calib Calibrate(Scanner scanner_)
 		{
 			// The scan resolution and the dpi given to _god are both 300 and must match.
-			using (var stream = new System.IO.MemoryStream(((WIA.IImageFile)scanner_.scan(300)).FileData.BinaryData as Byte[]))
+			using (var stream = new System.IO.MemoryStream(((WIA.IImageFile)scanner_.scan(ImageVM.GodDPI)).FileData.BinaryData as Byte[]))
 			{
 				var bitmap = new System.Windows.Media.Imaging.BitmapImage();
 				bitmap.BeginInit();
