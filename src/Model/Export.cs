@@ -163,7 +163,7 @@ namespace Galtevik.Model
                             // Najdu line
                             var tline = strip.Lines.FirstOrDefault(lll => lll.Name == line);
                             // Pokud není přeskakuji - kotroly jsou speciální
-                            if (tline != null && ((tline.Assignment & (uint)tl.exported.line.OVERTURNED) == 0))
+                            if (tline != null && ((tline.Assignment & tl.exported.line.OVERTURNED) == 0))
                             {
                                 if (outputValue != null)
                                 {
@@ -180,17 +180,17 @@ namespace Galtevik.Model
                                         workSheet.Cells[j, i].Value = (tline.Value) / convert;
                                     }
                                     workSheet.Cells[j, i].Style.Fill.PatternType = ExcelFillStyle.Solid;
-                                    if ((tline.Assignment & (uint)tl.exported.line.POSITIVE) != 0)
+                                    if ((tline.Assignment & tl.exported.line.POSITIVE) != 0)
                                     {
                                         workSheet.Cells[j, i].Style.Fill.BackgroundColor.SetColor(XLSColorPositive);
                                         workSheet.Cells[j, i].Style.Font.Color.SetColor(XLSColorPositiveText);
                                     }
-                                    else if ((tline.Assignment & (uint)tl.exported.line.BORDERLINE) != 0)
+                                    else if ((tline.Assignment & tl.exported.line.BORDERLINE) != 0)
                                     {
                                         workSheet.Cells[j, i].Style.Fill.BackgroundColor.SetColor(XLSColorBorderline);
                                         workSheet.Cells[j, i].Style.Font.Color.SetColor(XLSColorBorderlineText);
                                     }
-                                    else if ((tline.Assignment & (uint)tl.exported.line.NEGATIVE) != 0)
+                                    else if ((tline.Assignment & tl.exported.line.NEGATIVE) != 0)
                                     {
                                         workSheet.Cells[j, i].Style.Fill.BackgroundColor.SetColor(XLSColorNegative);
                                         workSheet.Cells[j, i].Style.Font.Color.SetColor(XLSColorNegativeText);
@@ -203,15 +203,15 @@ namespace Galtevik.Model
                         foreach (Test stripTest in strip.Tests)
                         {
                             string result = Galtevik.Resources.Resources.AsignmentTextUnassignable;
-                            if ((stripTest.Value & (uint)strip_info.POSITIVE) != 0)
+                            if ((stripTest.Value & strip_info.POSITIVE) != 0)
                             {
                                 result = Galtevik.Resources.Resources.AsignmentTextPositive;
                             }
-                            else if ((stripTest.Value & (uint)strip_info.NEGATIVE) != 0)
+                            else if ((stripTest.Value & strip_info.NEGATIVE) != 0)
                             {
                                 result = Galtevik.Resources.Resources.AsignmentTextNegative;
                             }
-                            else if ((stripTest.Value & (uint)strip_info.BORDERLINE) != 0)
+                            else if ((stripTest.Value & strip_info.BORDERLINE) != 0)
                             {
                                 result = Galtevik.Resources.Resources.AsignmentTextBorderline;
                             }
@@ -282,35 +282,35 @@ namespace Galtevik.Model
                     foreach (GStrip strip in ResultsVM.Results)
                     {
                         var lline = strip.Lines.FirstOrDefault(lll => lll.Name == galteVik);
-                        if (lline != null && ((lline.Assignment & (uint)line.OVERTURNED) == 0))
+                        if (lline != null && ((lline.Assignment & line.OVERTURNED) == 0))
                         {
                             csvOut.Append(lline.Value.ToString("F2"));
                         }
                         csvOut.Append(CSVSep);
-                        if (lline != null && ((lline.Assignment & (uint)line.OVERTURNED) != 0))
+                        if (lline != null && ((lline.Assignment & line.OVERTURNED) != 0))
                         {
                             csvOut.Append("[-]");
                         }
-                        else if (lline != null && ((lline.Assignment & (uint)line.POSITIVE) != 0))
+                        else if (lline != null && ((lline.Assignment & line.POSITIVE) != 0))
                         {
                             csvOut.Append(Galtevik.Resources.Resources.AssignmentTextPositiveShort);
-                            if ((lline.Assignment & (uint)line.UNCLEAR) != 0 || (lline.Assignment & (uint)line.BROKEN) != 0)
+                            if ((lline.Assignment & line.UNCLEAR) != 0 || (lline.Assignment & line.BROKEN) != 0)
                             {
                                 csvOut.Append("!");
                             }
                         }
-                        else if (lline != null && ((lline.Assignment & (uint)line.NEGATIVE) != 0))
+                        else if (lline != null && ((lline.Assignment & line.NEGATIVE) != 0))
                         {
                             csvOut.Append(Galtevik.Resources.Resources.AssignmentTextNegativeShort);
-                            if ((lline.Assignment & (uint)line.UNCLEAR) != 0 || (lline.Assignment & (uint)line.BROKEN) != 0)
+                            if ((lline.Assignment & line.UNCLEAR) != 0 || (lline.Assignment & line.BROKEN) != 0)
                             {
                                 csvOut.Append("!");
                             }
                         }
-                        else if (lline != null && ((lline.Assignment & (uint)line.BORDERLINE) != 0))
+                        else if (lline != null && ((lline.Assignment & line.BORDERLINE) != 0))
                         {
                             csvOut.Append(Galtevik.Resources.Resources.AssignmentTextBorderlineShort);
-                            if ((lline.Assignment & (uint)line.UNCLEAR) != 0 || (lline.Assignment & (uint)line.BROKEN) != 0)
+                            if ((lline.Assignment & line.UNCLEAR) != 0 || (lline.Assignment & line.BROKEN) != 0)
                             {
                                 csvOut.Append("!");
                             }
@@ -331,19 +331,19 @@ namespace Galtevik.Model
                     foreach (GStrip strip in ResultsVM.Results)
                     {
                         var ltest = strip.Tests.FirstOrDefault(ttt => ttt.Name == testStrip);
-                        if (ltest != null && (ltest.Value & (uint)strip_info.POSITIVE) != 0)
+                        if (ltest != null && (ltest.Value & strip_info.POSITIVE) != 0)
                         {
                             csvOut.Append(Galtevik.Resources.Resources.AsignmentTextPositive);
                         }
-                        else if (ltest != null && (ltest.Value & (uint)strip_info.NEGATIVE) != 0)
+                        else if (ltest != null && (ltest.Value & strip_info.NEGATIVE) != 0)
                         {
                             csvOut.Append(Galtevik.Resources.Resources.AsignmentTextNegative);
                         }
-                        else if (ltest != null && (ltest.Value & (uint)strip_info.BORDERLINE) != 0)
+                        else if (ltest != null && (ltest.Value & strip_info.BORDERLINE) != 0)
                         {
                             csvOut.Append(Galtevik.Resources.Resources.AsignmentTextBorderline);
                         }
-                        else if (ltest != null && (ltest.Value & (uint)strip_info.INVALID) != 0)
+                        else if (ltest != null && (ltest.Value & strip_info.INVALID) != 0)
                         {
                             csvOut.Append(Galtevik.Resources.Resources.AsignmentTextTestDisabled);
                         }

@@ -44,7 +44,7 @@ namespace Galtevik.Model
         {
           _selected = value;
           RaisePropertyChanged("Selected");
-          App.Messenger.NotifyColleagues("GStrip selection changed", this as Object);
+          App.Messenger.NotifyColleagues("GStrip selection changed", this);
         }
       }
     }
@@ -142,7 +142,7 @@ namespace Galtevik.Model
         {
           _description = value;
           RaisePropertyChanged("Description");
-          App.Messenger.NotifyColleagues("GStrip description changed", this as Object);
+          App.Messenger.NotifyColleagues("GStrip description changed", this);
         }
       }
     }

@@ -27,7 +27,7 @@ namespace Galtevik.Model
             {
                 // Every blot needs both "protocol" and "name" attributes, or this throws.
                 // LISExport looks entries up by (Type, Name.Name).
-                var archivation = node.Attributes["protocol"].Value;
+                var protocolType = node.Attributes["protocol"].Value;
                 var protocolName = node.Attributes["name"].Value;
 
                 var entry = new ProtocolLISCodes();
@@ -42,7 +42,7 @@ namespace Galtevik.Model
                     entry.TestCodes[testName] = getCode(tnode, "LISCode");
                 }
 
-                Codes[Tuple.Create(archivation, protocolName)] = entry;
+                Codes[Tuple.Create(protocolType, protocolName)] = entry;
             }
         }
 

@@ -31,7 +31,7 @@ namespace Galtevik.Model
         /// <summary>
         /// Tests carrying this bit are left out of the export but still advance testIndex.
         /// </summary>
-        private const uint TestCalibrationFlag = 65536u;
+        private const uint TestDisabledFlag = ViewModel.ResultsVM.TEST_DISABLED;
 
         public string Type { get; set; }
         public ProtocolName Name { get; set; }
@@ -130,11 +130,11 @@ namespace Galtevik.Model
                 int testIndex = 0;
                 foreach (var test in strip.Tests)
                 {
-                    // Incremented before the calibration skip so numbering keeps the strip's own
-                    // test positions. For tests [A, calibration, B], B is numbered 3 and matches
+                    // Incremented before the disabled-test skip so numbering keeps the strip's own
+                    // test positions. For tests [A, disabled, B], B is numbered 3 and matches
                     // lines with TestNumber 2.
                     ++testIndex;
-                    if ((test.Value & TestCalibrationFlag) != 0)
+                    if ((test.Value & TestDisabledFlag) != 0)
                         continue;
 
                     var testNode = doc_.CreateElement("TEST");

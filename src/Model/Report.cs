@@ -64,7 +64,7 @@ namespace Galtevik.Model
         const double BindingFrameWidth = 0.5;
         const double OverallStripHeight = 40;
         const double IndividualStripWidth = 140;
-        const uint AssignDisabled = 65536;
+        const uint AssignDisabled = ViewModel.ResultsVM.TEST_DISABLED;
         public int NumUnclearLines { get; set; }
         public int NumRejectedLines { get; set; }
         public int NumOutsideLines { get; set; }
