@@ -491,7 +491,7 @@ namespace Galtevik.Model
 					row.HeadingFormat = true;
 					row.Format.Alignment = ParagraphAlignment.Left;
 					row.Format.Font.Bold = false;
-					double lp = line.Position * 25.4 / 300;
+					double lp = line.Position * 25.4 / ViewModel.ImageVM.GodDPI;
 					row.Cells[0].AddParagraph(line_order.ToString());
 					row.Cells[1].AddParagraph(line.LocalizedName);
 					row.Cells[2].AddParagraph(lp.ToString("F2"));
